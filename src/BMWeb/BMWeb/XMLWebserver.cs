@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace PeltaZo.BosMon.Webserver
+{
+    internal class XMLWebserver
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private Dictionary<string, string> config;
+        private readonly Queue<POCSAG> pOCSAGs = new Queue<POCSAG>();
+
+        public XMLWebserver(Dictionary<string, string> settings)
+        {
+            config = settings;
+            _listener.Prefixes.Add(config["prefix"]);
+            _listener.Start();
+            Run();
+        }
+
+        private void Run()
+        {
+            ThreadPool.QueueUserWorkItem((o) =>
+            {
+                Console.WriteLine("Webserver is Running...");
+                try
+                {
+                    while (_listener.IsListening)
+                    {
+                        ThreadPool.QueueUserWorkItem((c) =>
+                        {
+                            HttpListenerContext ctx = c as HttpListenerContext;
+                            if (ctx.Request.RawUrl == "/telegramin/" + config["upload_path"] + "/input.xml")
+                            {
+                                try
+                                {
+                                    ParseInput(ctx);
+                                }
+                                catch
+                                {
+                                }
+                                finally
+                                {
+                                    ctx.Response.OutputStream.Close();
+                                }
+                            }
+                            else if (ctx.Request.RawUrl == "/telegramio/" + config["download_path"] + "/index.xml?loop=true")
+                            {
+                                try
+                                {
+                                    SendResponse(ctx);
+                                }
+                                catch
+                                {
+                                }
+                                finally
+                                {
+                                    Console.WriteLine("Output Connection Closed!");
+                                    ctx.Response.OutputStream.Close();
+                                }
+                            }
+                            else
+                            {
+                                ctx.Response.StatusCode = (int)HttpStatusCode.NotFound;
+                                ctx.Response.OutputStream.Close();
+                                ctx.Response.Close();
+                            }
+                        }, _listener.GetContext());
+                    }
+                }
+                catch { } // suppress any exceptions
+            });
+        }
+
+        private void SendResponse(HttpListenerContext ctx)
+        {
+            if (!this.CheckAuth(ctx.Request))
+            {
+                ctx.Response.StatusCode = 403;
+            }
+            else
+            {
+                ctx.Response.ContentType = "text/xml";
+                ctx.Response.Headers.Add(HttpResponseHeader.Server, "BM Webserver 1.3");
+                ctx.Response.SendChunked = true;
+                ctx.Response.Headers.Add(HttpResponseHeader.Date, DateTime.Now.ToString("ddd, dd MMM yyy HH':'mm':'ss 'GMT'"));
+                ctx.Response.Headers.Add(HttpResponseHeader.Connection, "close");
+
+
+                byte[] xmlHeader = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF - 8\" standalone=\"yes\"?>\r\n<telegrams>\r\n");
+                ctx.Response.OutputStream.Write(xmlHeader, 0, xmlHeader.Length);
+                ctx.Response.OutputStream.Flush();
+
+                byte[] i = Encoding.UTF8.GetBytes("<live>" + ((DateTimeOffset)DateTime.Now).ToUnixTimeMilliseconds() + "</live>\r\n");
+                ctx.Response.OutputStream.Write(i, 0, i.Length);
+                ctx.Response.OutputStream.Flush();
+
+                while (true)
+                {
+                    List<POCSAG> tosend = new List<POCSAG>();
+                    lock (pOCSAGs)
+                    {
+                        while (pOCSAGs.Count > 0)
+                        {
+                            tosend.Add(pOCSAGs.Dequeue());
+                        }
+                    }
+                    if (tosend.Count > 0)
+                    {
+                        Console.WriteLine("<- Send " + tosend.Count + " Items");
+                    }
+                    foreach (POCSAG poc in tosend)
+                    {
+                        byte[] buf = Encoding.UTF8.GetBytes(poc.ToXML());
+                        ctx.Response.OutputStream.Write(buf, 0, buf.Length);
+                        ctx.Response.OutputStream.Flush();
+                    }
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        private void ParseInput(HttpListenerContext request)
+        {
+            if (!this.CheckAuth(request.Request))
+            {
+                request.Response.StatusCode = 403;
+            }
+            else
+            {
+                string bodyAsString;
+
+                using (StreamReader stream = new StreamReader(request.Request.InputStream, request.Request.ContentEncoding))
+                {
+                    bodyAsString = stream.ReadToEnd();
+                }
+                Dictionary<string, string> data = new Dictionary<string, string>();
+
+                string[] keyvalues = bodyAsString.Split('&');
+                foreach (string keyvalue in keyvalues)
+                {
+                    string[] kv = keyvalue.Split('=');
+                    if (kv.Length == 2)
+                    {
+                        kv[1] = System.Web.HttpUtility.UrlDecode(kv[1]);
+                        data.Add(kv[0], kv[1]);
+                    }
+                }
+
+                if (data.ContainsKey("time"))
+                {
+                    data["time"] = DateTime.Now.ToString("o");
+                }
+                else
+                {
+                    data.Add("time", DateTime.Now.ToString("o"));
+                }
+                Console.WriteLine("-> " + data["address"] + ": " + data["message"]);
+                POCSAG telegram = new POCSAG(data);
+                lock (pOCSAGs)
+                {
+                    pOCSAGs.Enqueue(telegram);
+                    if (pOCSAGs.Count > 1000)
+                    {
+                        for (int i = 0; i < 5; i++)
+                        {
+                            if (pOCSAGs.Count > 1000)
+                            {
+                                pOCSAGs.Dequeue();
+                            }
+                            else
+                            {
+                                break;
+                            }
+                        }
+                    }
+                }
+                request.Response.StatusCode = 200;
+            }
+        }
+
+        private bool CheckAuth(HttpListenerRequest request)
+        {
+            if (config.ContainsKey("auth_user") && config.ContainsKey("auth_pass"))
+            {
+                int authHeader = Array.IndexOf(request.Headers.AllKeys, "Authorization");
+                if (authHeader > -1 && request.Headers[authHeader].StartsWith("Basic "))
+                {
+                    if (Encoding.UTF8.GetString(Convert.FromBase64String(request.Headers[authHeader].Substring(6))) == config["auth_user"] + ":" + config["auth_pass"])
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+            return true;
+        }
+    }
+}
