@@ -7,7 +7,7 @@ namespace PeltaZo.BosMon.Webserver
         private static void Main(string[] args)
         {
             Utils.ProgramLogger logger = new Utils.ProgramLogger();
-            Utils.InIReader.SetSearchPath(new System.Collections.Generic.List<string> { "/etc/bmweb", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\bmweb" });
+            Utils.InIReader.SetSearchPath(new System.Collections.Generic.List<string> { "/etc/bmweb", System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "bmweb") });
 
             if (!Utils.InIReader.ConfigExist("settings"))
             {
