@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -8,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using PeltaZo.BosMon.Webserver.Utils;
 using Xunit;
 
@@ -30,17 +32,25 @@ namespace PeltaZo.BosMon.Webserver.Tests
         [Fact]
         public async Task RelaysPostedTelegramsToTheStream()
         {
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             string prefix = Start("relay", "");
             Assert.Equal(HttpStatusCode.OK, await Post(prefix, null, "function=a&flags=1&message=Feuer+%3CB3%3E&address=1234"));
             Assert.Equal(HttpStatusCode.OK, await Post(prefix, null, "function=d&flags=0&message=Probe&address=7654321"));
+            Assert.Equal(HttpStatusCode.OK, await Post(prefix, null, "function=b&flags=0&address=555"));
             HttpResponseMessage response = await Open(prefix, null);
-            List<string> lines = await ReadTelegrams(response, 2);
+            Assert.InRange(response.Headers.Date.Value, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(1));
+            List<string> lines = await ReadTelegrams(response, 3);
+            XElement telegrams = XDocument.Load(new MemoryStream(Encoding.UTF8.GetBytes(string.Join("\n", lines) + "</telegrams>"))).Root;
+            Assert.Equal("Feuer <B3>", telegrams.Element("telegram").Element("message").Value);
             Assert.Equal("<telegrams>", lines[1]);
             Assert.StartsWith("<live>", lines[2]);
             Assert.Equal(new[] { "<telegram>", "<function>a</function>", "<message>Feuer &lt;B3&gt;</message>", "<type>3</type>", "<address>0001234</address>" }, lines.GetRange(3, 5));
             Assert.Equal("<flags>1</flags>", lines[9]);
             Assert.Equal(new[] { "<function>d</function>", "<message>Probe</message>", "<type>3</type>", "<address>7654321</address>" }, lines.GetRange(12, 4));
             Assert.Equal("<flags>0</flags>", lines[17]);
+            Assert.Equal(new[] { "<function>b</function>", "<message></message>", "<type>3</type>", "<address>0000555</address>" }, lines.GetRange(20, 4));
         }
 
         [Fact]

@@ -87,11 +87,11 @@ namespace PeltaZo.BosMon.Webserver
                 ctx.Response.ContentType = "text/xml";
                 ctx.Response.Headers.Add(HttpResponseHeader.Server, "BM Webserver 1.3");
                 ctx.Response.SendChunked = true;
-                ctx.Response.Headers.Add(HttpResponseHeader.Date, DateTime.Now.ToString("ddd, dd MMM yyy HH':'mm':'ss 'GMT'"));
+                ctx.Response.Headers.Add(HttpResponseHeader.Date, DateTime.UtcNow.ToString("ddd, dd MMM yyy HH':'mm':'ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture));
                 ctx.Response.Headers.Add(HttpResponseHeader.Connection, "close");
 
 
-                byte[] xmlHeader = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF - 8\" standalone=\"yes\"?>\r\n<telegrams>\r\n");
+                byte[] xmlHeader = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\r\n<telegrams>\r\n");
                 ctx.Response.OutputStream.Write(xmlHeader, 0, xmlHeader.Length);
                 ctx.Response.OutputStream.Flush();
 
@@ -159,7 +159,7 @@ namespace PeltaZo.BosMon.Webserver
                 {
                     data.Add("time", DateTime.Now.ToString("o"));
                 }
-                Console.WriteLine("-> " + data["address"] + ": " + data["message"]);
+                Console.WriteLine("-> " + data.GetValueOrDefault("address") + ": " + data.GetValueOrDefault("message"));
                 POCSAG telegram = new POCSAG(data);
                 lock (pOCSAGs)
                 {
