@@ -12,7 +12,7 @@ namespace PeltaZo.BosMon.Webserver
     {
         private readonly HttpListener _listener = new HttpListener();
         private Dictionary<string, string> config;
-        private readonly Queue<POCSAG> pOCSAGs = new Queue<POCSAG>();
+        private readonly Queue<POCSAG> telegrams = new Queue<POCSAG>();
 
         public XMLWebserver(Dictionary<string, string> settings)
         {
@@ -102,11 +102,11 @@ namespace PeltaZo.BosMon.Webserver
                 while (true)
                 {
                     List<POCSAG> tosend = new List<POCSAG>();
-                    lock (pOCSAGs)
+                    lock (telegrams)
                     {
-                        while (pOCSAGs.Count > 0)
+                        while (telegrams.Count > 0)
                         {
-                            tosend.Add(pOCSAGs.Dequeue());
+                            tosend.Add(telegrams.Dequeue());
                         }
                     }
                     if (tosend.Count > 0)
@@ -161,16 +161,16 @@ namespace PeltaZo.BosMon.Webserver
                 }
                 Console.WriteLine("-> " + data.GetValueOrDefault("address") + ": " + data.GetValueOrDefault("message"));
                 POCSAG telegram = new POCSAG(data);
-                lock (pOCSAGs)
+                lock (telegrams)
                 {
-                    pOCSAGs.Enqueue(telegram);
-                    if (pOCSAGs.Count > 1000)
+                    telegrams.Enqueue(telegram);
+                    if (telegrams.Count > 1000)
                     {
                         for (int i = 0; i < 5; i++)
                         {
-                            if (pOCSAGs.Count > 1000)
+                            if (telegrams.Count > 1000)
                             {
-                                pOCSAGs.Dequeue();
+                                telegrams.Dequeue();
                             }
                             else
                             {
