@@ -124,17 +124,17 @@ namespace PeltaZo.BosMon.Webserver
             }
         }
 
-        private void ParseInput(HttpListenerContext request)
+        private void ParseInput(HttpListenerContext ctx)
         {
-            if (!this.CheckAuth(request.Request))
+            if (!this.CheckAuth(ctx.Request))
             {
-                request.Response.StatusCode = 403;
+                ctx.Response.StatusCode = 403;
             }
             else
             {
                 string bodyAsString;
 
-                using (StreamReader stream = new StreamReader(request.Request.InputStream, request.Request.ContentEncoding))
+                using (StreamReader stream = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding))
                 {
                     bodyAsString = stream.ReadToEnd();
                 }
@@ -179,7 +179,7 @@ namespace PeltaZo.BosMon.Webserver
                         }
                     }
                 }
-                request.Response.StatusCode = 200;
+                ctx.Response.StatusCode = 200;
             }
         }
 
