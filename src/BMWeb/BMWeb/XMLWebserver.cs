@@ -95,8 +95,8 @@ namespace PeltaZo.BosMon.Webserver
                 ctx.Response.OutputStream.Write(xmlHeader, 0, xmlHeader.Length);
                 ctx.Response.OutputStream.Flush();
 
-                byte[] i = Encoding.UTF8.GetBytes("<live>" + ((DateTimeOffset)DateTime.Now).ToUnixTimeMilliseconds() + "</live>\r\n");
-                ctx.Response.OutputStream.Write(i, 0, i.Length);
+                byte[] live = Encoding.UTF8.GetBytes("<live>" + ((DateTimeOffset)DateTime.Now).ToUnixTimeMilliseconds() + "</live>\r\n");
+                ctx.Response.OutputStream.Write(live, 0, live.Length);
                 ctx.Response.OutputStream.Flush();
 
                 while (true)
