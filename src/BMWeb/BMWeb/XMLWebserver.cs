@@ -80,7 +80,7 @@ namespace PeltaZo.BosMon.Webserver
         {
             if (!this.CheckAuth(ctx.Request))
             {
-                ctx.Response.StatusCode = 403;
+                ctx.Response.StatusCode = (int)HttpStatusCode.Forbidden;
             }
             else
             {
@@ -128,7 +128,7 @@ namespace PeltaZo.BosMon.Webserver
         {
             if (!this.CheckAuth(ctx.Request))
             {
-                ctx.Response.StatusCode = 403;
+                ctx.Response.StatusCode = (int)HttpStatusCode.Forbidden;
             }
             else
             {
@@ -179,7 +179,7 @@ namespace PeltaZo.BosMon.Webserver
                         }
                     }
                 }
-                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusCode = (int)HttpStatusCode.OK;
             }
         }
 
